@@ -32,7 +32,7 @@ namespace MelsaTro
 		private void BtnLogin_Click(object sender, EventArgs e)
 		{
 			_httpServer.Start();
-			OpenUrl(SytalioSetup.GetLoginPage($"http://localhost:{_httpServer.Port}"));
+			OpenUrl(SytalioSetup.GetLoginPage($"http://127.0.0.1:{_httpServer.Port}"));
 			BtnLogin.Enabled = true;
 		}
 

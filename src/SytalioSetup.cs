@@ -6,9 +6,9 @@ namespace MelsaTro
 {
 	public class SytalioSetup
 	{
-		public const string Server = "https://app.clinicportal.example";
-		public const string WSServer = "wss://app.clinicportal.example";
-		public static string GetLoginPage(string callback) => "https://app.clinicportal.example/auth/addon?callback=" + System.Web.HttpUtility.UrlEncode(callback);
+		public static string Server => Properties.Settings.Default.Server;
+		public static string WSServer => Properties.Settings.Default.WSServer;
+		public static string GetLoginPage(string callback) => Server + "/auth/addon?callback=" + System.Web.HttpUtility.UrlEncode(callback);
 
 		public static bool IsTokenValid()
 		{
@@ -17,7 +17,7 @@ namespace MelsaTro
 			try
 			{
 				HttpClient client = new HttpClient();
-				client.BaseAddress = new Uri("https://app.clinicportal.example/api/v1/auth/app/check");
+				client.BaseAddress = new Uri(Server + "/api/v1/auth/app/check");
 				client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 				client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Properties.Settings.Default.Token);
 				var response = client.GetAsync("").Result;
@@ -36,7 +36,7 @@ namespace MelsaTro
 			try
 			{
 				HttpClient client = new HttpClient();
-				client.BaseAddress = new Uri("https://app.clinicportal.example/api/v1/profile/account-info");
+				client.BaseAddress = new Uri(Server + "/api/v1/profile/account-info");
 				client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 				client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Properties.Settings.Default.Token);
 				var info = client.GetAsync("").Result.Content.ReadAsStringAsync().Result;

@@ -1,0 +1,7 @@
+namespace MelsaTro
+{
+	public interface IObserver
+	{
+		void ObUpdate();
+	}
+}

@@ -56,7 +56,7 @@ namespace MelsaTro
 			byte[] buf = new byte[2097152];
 			lblStatus.BackColor = Color.Green;
 			while (_client != null && _client.State == WebSocketState.Open) {
-				var res = await _client.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None);
+				var res = await _client.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None).ConfigureAwait(false);
 				if (res.MessageType == WebSocketMessageType.Close) {
 					await _client.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
 				} else {

@@ -13,7 +13,8 @@ namespace MelsaTro.Tests
 {
 	// Joins the tests to the program as stubs/start does: the settings point at the portal stand-in
 	// that stubs/services starts, and Program.Main runs on a thread of its own, under the display.
-	static class Desktop
+	// After each test, the windows left open are closed, with their websockets, and the start ends.
+	public abstract class Desktop : IDisposable
 	{
 		public const string Portal = "http://127.0.0.1:5080";
 		public static readonly HttpClient Http = new();
@@ -22,8 +23,6 @@ namespace MelsaTro.Tests
 
 		static Desktop()
 		{
-			Settings.Default["Server"] = Portal;
-			Settings.Default["WSServer"] = "ws://127.0.0.1:5080";
 			// The browser: it notes each address that the program opens.
 			Script(Path.Combine(Folder, "xdg-open"), $"echo \"$1\" >> {Opened}");
 			Environment.SetEnvironmentVariable("PATH", Folder + ":" + Environment.GetEnvironmentVariable("PATH"));
@@ -43,21 +42,27 @@ namespace MelsaTro.Tests
 
 		public static string Post(string path, string body) => Http.PostAsync(Portal + path, new StringContent(body)).Result.Content.ReadAsStringAsync().Result;
 
-		public static Thread Start(string token)
+		Thread main;
+		readonly List<Form> shown = new();
+
+		public void Start(string token)
 		{
 			Settings.Default.Token = token;
 			Settings.Default.Save();
-			return Start();
+			Start();
 		}
 
-		public static Thread Start()
+		public void Start()
 		{
+			Settings.Default["Server"] = Portal;
+			Settings.Default["WSServer"] = "ws://127.0.0.1:5080";
 			File.Delete(Opened);
-			var main = new Thread(() => typeof(Program).Assembly.EntryPoint.Invoke(null, null));
+			main = new Thread(() => typeof(Program).Assembly.EntryPoint.Invoke(null, null));
 			main.SetApartmentState(ApartmentState.STA);
 			main.Start();
-			return main;
 		}
+
+		public void Ended() => Assert.True(main?.Join(10000) ?? true);
 
 		public static T Until<T>(Func<T> found)
 		{
@@ -71,7 +76,12 @@ namespace MelsaTro.Tests
 			throw new TimeoutException();
 		}
 
-		public static T Shown<T>() where T : Form => Until(() => Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible));
+		public T Shown<T>() where T : Form
+		{
+			var form = Until(() => Application.OpenForms.OfType<T>().FirstOrDefault(form => form.Visible));
+			shown.Add(form);
+			return form;
+		}
 
 		public static T On<T>(Form form, Func<T> action) => (T)form.Invoke(action);
 
@@ -85,20 +95,24 @@ namespace MelsaTro.Tests
 
 		public static Color Status(AuthenticatedUI window) => On(window, () => Find(window, "lblStatus").BackColor);
 
-		// Waits for the websocket, so that no connection of a closed window is left to the next test.
-		public static AuthenticatedUI Connected()
+		// Waits for the websocket, so that no connection is left open to the next test.
+		public AuthenticatedUI Connected()
 		{
 			var window = Shown<AuthenticatedUI>();
 			Until(() => Status(window) == Color.Green && Field(window, "_client") is ClientWebSocket { State: WebSocketState.Open });
 			return window;
 		}
 
-		public static void Close(AuthenticatedUI window, Thread main)
+		public void Dispose()
 		{
-			((ClientWebSocket)Field(window, "_client"))?.Abort();
-			if (!window.IsDisposed)
-				On(window, window.Close);
-			Assert.True(main.Join(10000));
+			foreach (var window in shown.OfType<AuthenticatedUI>())
+				((ClientWebSocket)Field(window, "_client"))?.Abort();
+			foreach (var login in shown.OfType<MainWindow>())
+				ObserverData.GetInstance().Detach(login);
+			Settings.Default.Token = "";
+			foreach (var form in Application.OpenForms.Cast<Form>().ToArray())
+				On(form, form.Close);
+			Ended();
 		}
 	}
 }

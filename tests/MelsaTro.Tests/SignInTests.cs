@@ -4,13 +4,11 @@ using System.Text;
 
 using MelsaTro.Properties;
 
-using static MelsaTro.Tests.Desktop;
-
 namespace MelsaTro.Tests
 {
-	public class SignInTests
+	public class SignInTests : Desktop
 	{
-		static string ClickLogin(MainWindow login)
+		string ClickLogin(MainWindow login)
 		{
 			On(login, ((Button)Find(login, "BtnLogin")).PerformClick);
 			var page = new Uri(OpenedUrls().Single());
@@ -28,26 +26,23 @@ namespace MelsaTro.Tests
 		[Fact]
 		public void Login_StartsListener_AndOpensPortalPageWithItsCallback()
 		{
-			var main = Start("");
+			Start("");
 			var login = Shown<MainWindow>();
 			var callback = ClickLogin(login);
 			Assert.Matches(@"^http://127\.0\.0\.1:\d+$", callback);
 			Assert.Equal(HttpStatusCode.OK, Send(HttpMethod.Get, callback, Portal).StatusCode);
-			On(login, login.Close);
-			Assert.True(main.Join(10000));
 		}
 
 		[Fact]
 		public void Callback_FromPortal_SavesToken_AndOpensAccountWindow()
 		{
-			var main = Start("");
+			Start("");
 			var login = Shown<MainWindow>();
 			var token = SignIn();
 			Send(HttpMethod.Post, ClickLogin(login), Portal, "{\"token\":\"" + token + "\"}");
 			var window = Connected();
 			Assert.True(login.IsDisposed);
 			Assert.Equal(token, Settings.Default.Token);
-			Close(window, main);
 		}
 
 		[Fact]
@@ -79,14 +74,12 @@ namespace MelsaTro.Tests
 		[Fact]
 		public void LogoAndSpark_OpenPortalAndStudioSites()
 		{
-			var main = Start("");
+			Start("");
 			var login = Shown<MainWindow>();
 			var click = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
 			On(login, () => click.Invoke(Find(login, "pbLogo"), new object[] { EventArgs.Empty }));
 			On(login, () => click.Invoke(Find(login, "pbSpark"), new object[] { EventArgs.Empty }));
-			Assert.Equal(new[] { "https://clinicportal.example", "https://studio.example" }, Until(() => OpenedUrls().Length == 2 ? OpenedUrls() : null));
-			On(login, login.Close);
-			Assert.True(main.Join(10000));
+			Assert.Equal(new[] { "https://clinicportal.example", "https://studio.example" }, Until(() => OpenedUrls().Length == 2 ? OpenedUrls().OrderBy(url => url) : null));
 		}
 	}
 }

@@ -2,7 +2,7 @@ namespace MelsaTro
 {
 	public class WSMessage
 	{
-		public string message { get; set; } = "";
-		public Dictionary<string, string> args { get; set; } = new();
+		public string message { get; set; }
+		public Dictionary<string, string> args { get; set; }
 	}
 }

@@ -45,7 +45,7 @@ namespace MelsaTro
 			cbA4.SelectedItem = Settings.Default.A4Printer;
 			cbLabels.SelectedItem = Settings.Default.LabelPrinter;
 
-			Task.Run(Runner);
+			Runner();
 #pragma warning restore CS4014 // Because this call is not awaited, execution of the current method continues before the call is completed. Consider applying the 'await' operator to the result of the call.
 		}
 
@@ -56,22 +56,32 @@ namespace MelsaTro
 			byte[] buf = new byte[2097152];
 			lblStatus.BackColor = Color.Green;
 			while (_client != null && _client.State == WebSocketState.Open) {
-				var res = await _client.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None).ConfigureAwait(false);
+				using var message = new MemoryStream();
+				WebSocketReceiveResult res;
+				try {
+					do {
+						res = await _client.ReceiveAsync(new ArraySegment<byte>(buf), CancellationToken.None);
+						message.Write(buf, 0, res.Count);
+					} while (!res.EndOfMessage);
+				} catch (Exception ex) when (ex is WebSocketException or OperationCanceledException) {
+					break;
+				}
 				if (res.MessageType == WebSocketMessageType.Close) {
 					await _client.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
 				} else {
 					try {
-						WSMessage msg = JsonConvert.DeserializeObject<WSMessage>(Encoding.ASCII.GetString(buf, 0, res.Count));
+						WSMessage msg = JsonConvert.DeserializeObject<WSMessage>(Encoding.ASCII.GetString(message.ToArray()));
 						var bytes = Convert.FromBase64String(msg.args["file"]);
 						string outputTemp = Path.GetTempPath();
 						string outputFilePath = Path.Join(outputTemp, DateTime.Now.ToFileTime() + ".pdf");
-						BinaryWriter bWrite = new BinaryWriter(new FileStream(outputFilePath, FileMode.CreateNew));
+						using BinaryWriter bWrite = new BinaryWriter(new FileStream(outputFilePath, FileMode.CreateNew));
 						bWrite.Write(bytes, 0, bytes.Length);
 						bWrite.Close();
 
 						if (msg.message == "print:label") {
-							PrintPDFFile(outputFilePath, msg.args["mode"] == "single");
+							await Task.Run(() => PrintPDFFile(outputFilePath, msg.args["mode"] == "single"));
 						}
+						File.Delete(outputFilePath);
 					} catch (Exception ex) {
 						MessageBox.Show(ex.Message);
 					}
@@ -86,7 +96,7 @@ namespace MelsaTro
 
 		protected void PrintPDFFile(string file, bool isLabel)
 		{
-			System.Diagnostics.Process pProcess = new();
+			using System.Diagnostics.Process pProcess = new();
 			string printerName = isLabel ? Settings.Default.LabelPrinter : Settings.Default.A4Printer;
 			string printingSettings = isLabel ? "62mm" : "A4";
 
@@ -98,6 +108,7 @@ namespace MelsaTro
 			pProcess.StartInfo.CreateNoWindow = true;
 
 			pProcess.Start();
+			pProcess.StandardOutput.ReadToEnd();
 			pProcess.WaitForExit();
 		}
 
@@ -134,7 +145,7 @@ namespace MelsaTro
 			if (_client != null && _client.State == WebSocketState.Open){
 				_client.Abort();
 			}
-			Task.Run(Runner);
+			_ = Runner();
 		}
 
 		protected override void Dispose(bool disposing)

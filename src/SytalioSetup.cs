@@ -16,7 +16,7 @@ namespace MelsaTro
 				return false;
 			try
 			{
-				HttpClient client = new HttpClient();
+				using HttpClient client = new HttpClient();
 				client.BaseAddress = new Uri(Server + "/api/v1/auth/app/check");
 				client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 				client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Properties.Settings.Default.Token);
@@ -35,11 +35,11 @@ namespace MelsaTro
 				return new Dictionary<string, string>();
 			try
 			{
-				HttpClient client = new HttpClient();
+				using HttpClient client = new HttpClient();
 				client.BaseAddress = new Uri(Server + "/api/v1/profile/account-info");
 				client.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("application/json"));
 				client.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", Properties.Settings.Default.Token);
-				var info = client.GetAsync("").Result.Content.ReadAsStringAsync().Result;
+				var info = client.GetAsync("").Result.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result;
 				return JsonConvert.DeserializeObject<Dictionary<string, string>>(info);
 			}
 			catch
@@ -50,15 +50,16 @@ namespace MelsaTro
 
 		public static async Task<ClientWebSocket?> ConnectWebSocket()
 		{
+			var CWS = new ClientWebSocket();
 			try
 			{
-				var CWS = new ClientWebSocket();
 				CWS.Options.SetRequestHeader("Authorization", "Bearer " + Properties.Settings.Default.Token);
 				await CWS.ConnectAsync(new Uri(WSServer + "/api/ws"), CancellationToken.None);
 				return CWS;
 			}
 			catch (Exception ex)
 			{
+				CWS.Dispose();
 				MessageBox.Show(ex.Message);
 				return null;
 			}

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Reflection;
@@ -12,7 +13,8 @@ using Newtonsoft.Json;
 namespace MelsaTro.Tests
 {
 	// Joins the tests to the program as stubs/start does: the settings point at the portal stand-in
-	// that stubs/services starts, and Program.Main runs on a thread of its own, under the display.
+	// that stubs/services starts, and Program.Main runs under the display on one thread for all the tests,
+	// as Mono's WinForms takes every await back to the thread of the first window.
 	// After each test, the windows left open are closed, with their websockets, and the start ends.
 	public abstract class Desktop : IDisposable
 	{
@@ -20,12 +22,18 @@ namespace MelsaTro.Tests
 		public static readonly HttpClient Http = new();
 		static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "melsatro-tests")).FullName;
 		static readonly string Opened = Path.Combine(Folder, "opened");
+		static readonly BlockingCollection<Action> Starts = new();
 
 		static Desktop()
 		{
+			// As under a debugger: a control used off the thread that made it throws.
+			Control.CheckForIllegalCrossThreadCalls = true;
 			// The browser: it notes each address that the program opens.
 			Script(Path.Combine(Folder, "xdg-open"), $"echo \"$1\" >> {Opened}");
 			Environment.SetEnvironmentVariable("PATH", Folder + ":" + Environment.GetEnvironmentVariable("PATH"));
+			var main = new Thread(() => { foreach (var start in Starts.GetConsumingEnumerable()) start(); }) { IsBackground = true };
+			main.SetApartmentState(ApartmentState.STA);
+			main.Start();
 		}
 
 		public static void Script(string path, string line)
@@ -42,7 +50,7 @@ namespace MelsaTro.Tests
 
 		public static string Post(string path, string body) => Http.PostAsync(Portal + path, new StringContent(body)).Result.Content.ReadAsStringAsync().Result;
 
-		Thread main;
+		ManualResetEventSlim ended;
 		readonly List<Form> shown = new();
 
 		public void Start(string token)
@@ -57,12 +65,11 @@ namespace MelsaTro.Tests
 			Settings.Default["Server"] = Portal;
 			Settings.Default["WSServer"] = "ws://127.0.0.1:5080";
 			File.Delete(Opened);
-			main = new Thread(() => typeof(Program).Assembly.EntryPoint.Invoke(null, null));
-			main.SetApartmentState(ApartmentState.STA);
-			main.Start();
+			var done = ended = new();
+			Starts.Add(() => { try { typeof(Program).Assembly.EntryPoint.Invoke(null, null); } finally { done.Set(); } });
 		}
 
-		public void Ended() => Assert.True(main?.Join(10000) ?? true);
+		public void Ended() => Assert.True(ended?.Wait(10000) ?? true);
 
 		public static T Until<T>(Func<T> found)
 		{

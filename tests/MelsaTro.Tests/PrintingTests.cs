@@ -6,20 +6,20 @@ namespace MelsaTro.Tests
 	{
 		static readonly string Printed = Path.Combine(Path.GetTempPath(), "melsatro-tests", "printed");
 
-		static string[] PrintThrough(string mode)
+		static string[] PrintThrough(string mode, string pdf = "%PDF-1.4 ")
 		{
 			File.Delete(Printed);
-			Assert.Equal("1", Post("/print?mode=" + mode, "%PDF-1.4 " + mode));
+			Assert.Equal("1", Post("/print?mode=" + mode, pdf + mode));
 			var call = Until(() => File.Exists(Printed) ? File.ReadAllText(Printed).Trim().Split(' ') : null);
 			Assert.StartsWith(Path.GetTempPath(), call[5]);
-			Assert.Equal("%PDF-1.4 " + mode, File.ReadAllText(call[5]));
+			Assert.Equal(pdf + mode, File.ReadAllText(Printed + ".pdf"));
 			return call.Take(5).ToArray();
 		}
 
 		void StartSignedIn()
 		{
 			// SumatraPDF, beside the program's executable: it notes what it is asked to print.
-			Script(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "sumatrapdf.exe"), $"echo \"$@\" > {Printed}");
+			Script(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "sumatrapdf.exe"), $"cp \"$6\" {Printed}.pdf; echo \"$@\" > {Printed}");
 			Settings.Default.A4Printer = "A4";
 			Settings.Default.LabelPrinter = "Etichete";
 			Start(SignIn());
@@ -55,6 +55,8 @@ namespace MelsaTro.Tests
 			var window = Connected();
 			Assert.Equal(new[] { "-print-to", "Etichete", "-print-settings", "paper=62mm", "-silent" }, PrintThrough("single"));
 			Assert.Equal(new[] { "-print-to", "A4", "-print-settings", "paper=A4", "-silent" }, PrintThrough("multiple"));
+			// A PDF of 2 MB: its command comes in more frames than one, and more bytes than the buffer holds.
+			Assert.Equal("paper=A4", PrintThrough("multiple", "%PDF-1.4 " + new string('0', 2 << 20))[3]);
 		}
 
 		[Fact]
@@ -72,7 +74,7 @@ namespace MelsaTro.Tests
 		}
 
 		[Fact]
-		public void Reconnect_AbortsConnection_AndConnectsAgain()
+		public void Reconnect_AbortsConnection_AndConnectsAgain_LostConnectionTurnsStatusRed()
 		{
 			StartSignedIn();
 			var window = Connected();
@@ -82,6 +84,9 @@ namespace MelsaTro.Tests
 			Connected();
 			Assert.Equal(System.Net.WebSockets.WebSocketState.Aborted, ((System.Net.WebSockets.ClientWebSocket)first).State);
 			Assert.Equal("paper=A4", PrintThrough("multiple")[3]);
+
+			((System.Net.WebSockets.ClientWebSocket)Field(window, "_client")).Abort();
+			Until(() => Status(window) == Color.Red);
 		}
 
 		[Fact]
